@@ -36,7 +36,7 @@ namespace evridor
         {
             try
             {
-                if (User.Data.Mid() < 3)
+                if (User.Data.DataStingToint(User.Data.Mid()) < 3)
                 {
                     thread = new Thread(DoWork);
                     thread.SetApartmentState(ApartmentState.STA);
@@ -101,7 +101,7 @@ namespace evridor
 
             try
             {
-                if (User.Data.Mid() < 5)
+                if (User.Data.DataStingToint(User.Data.Mid()) < 5)
                 {
                     okcookie = User.GetCookie.CookieString();
 
@@ -143,7 +143,7 @@ namespace evridor
             _count++;
             try
             {
-                User.CSQLiteHelper.UpdateContent("kcookie", "");
+                User.Data.UpJmconfig("cookie", "");
 
                 IntPtr pwd = Marshal.SecureStringToBSTR(userPasstxt.SecurePassword);
                 string passwd = Marshal.PtrToStringBSTR(pwd);
@@ -197,7 +197,7 @@ namespace evridor
                     string idmd5val = User.Http2Web.GetValue(md5val, "DedeUserID__ckMd5=", ";");
                     string okwebcookie = "DedeUserID=" + uIdv + ";DedeUserID__ckMd5=" + idmd5val;
 
-                    User.CSQLiteHelper.UpdateContent("kcookie", okwebcookie);
+                    User.Data.UpJmconfig("cookie", okwebcookie);
 
                     User.GetCookie.UserIfoArray(okwebcookie);
 
@@ -237,7 +237,7 @@ namespace evridor
             try
             {
                 User.GetCookie.OutTxt();
-                User.CSQLiteHelper.UpdateContent("kcookie", "");
+                User.Data.UpJmconfig("cookie", "");
 
 
                 Process.Start(regurl);
@@ -266,10 +266,10 @@ namespace evridor
         public void LoginNew(string url, string title)
         {
 
-            User.loginweb webbr = null;
+            User.Bindingreg webbr = null;
             try
             {
-                webbr = new User.loginweb(url);
+                webbr = new User.Bindingreg(url);
                 webbr.Title = "云图识别" + title;
                 webbr.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
                 webbr.Width = 700;
@@ -430,7 +430,7 @@ namespace evridor
         private void OtherLogin(string title, string url)
         {
             User.GetCookie.OutTxt();
-            User.CSQLiteHelper.UpdateContent("kcookie", "");
+            User.Data.UpJmconfig("cookie", "");
 
             this.Timer();
 

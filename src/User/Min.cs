@@ -1536,8 +1536,8 @@ class Min
         try
         {
             pic = new MagickImage(picpathname);
-            picwidth = pic.Width;
-            picheight = pic.Height;
+            picwidth = (int)pic.Width;
+            picheight = (int)pic.Height;
             if (picwidth < Data.maxJpgZip && picheight < Data.maxJpgZip)
             {
                 return ratio_wh;
@@ -1611,8 +1611,8 @@ class Min
                 strError = filename + ":图片过大，请勿非法添加";
             }
             pic = new MagickImage(jpgname);
-            width = pic.Width;
-            height = pic.Height;
+            width = (int)pic.Width;
+            height = (int)pic.Height;
             pic.Dispose();
             maxJpgLength = int.Parse(Min.FileIfo(jpgname)["length"]);
             GC.Collect();
@@ -1868,7 +1868,7 @@ class Min
                 DownloadNewFile(Data.AutoUpdater, "Microsoft.WindowsAPICodePack.dll", "true");
                 DownloadNewFile(Data.AutoUpdater, "Microsoft.WindowsAPICodePack.Shell.dll", "true");
                 DownloadNewFile(Data.AutoUpdater, "Magick.NET.Core.dll", "true");//降级解决win7生成pdf失败问题          
-                CheckAndDownloadDll("Magick.NET-Q16-AnyCPU.dll", "7.24.1.0");
+                CheckAndDownloadDll("Magick.NET-Q8-AnyCPU.dll", "7.24.1.0");
 
                 Http2Web.UpDirZip("QRCoder.dll");
                 Pic.DeleteFile(Path.Combine(Data.ExePath, "JmSetup.msi"));

@@ -57,7 +57,7 @@ namespace evridor.User
                         {
                             Min.ExMsnStr(pathString);
                             Min.WriteLog("合并失败： " + pathString);
-                            Min.ErrMsn(errmsn: errmsn);
+                            Min.ErrMsn(null, null, errmsn, true);
                             return;
                         }
                     }
