@@ -915,6 +915,7 @@ namespace evridor.User
                     fout = new FileStream(excelfile, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                     fout.Flush();
                     workbook.Write(fout);
+                    fout.Close();
                 }
             }
             catch (Exception ex)
