@@ -4,7 +4,7 @@ using evridor.User;
 namespace evridor
 {
     /// <summary>
-    /// 启动：没有有效cookie先登录，登录后加载用户信息再打开主界面
+    /// 启动：有效cookie加载用户信息，没有则先登录（登录时加载），再打开主界面
     /// </summary>
     public partial class App : Application
     {
@@ -12,8 +12,12 @@ namespace evridor
         {
             Min.HttpsSSLFalse();
             Min.OnStartup();
+            if (Dispatcher.HasShutdownStarted)
+            {
+                return;
+            }
             string cookie = Data.Cookie();
-            bool signedIn = User.GetCookie.IsCookie(cookie) && User.GetCookie.UserIfoArray(cookie)[0] != "";
+            bool signedIn = User.GetCookie.IsCookie(cookie) && User.GetCookie.UserIfoArray(cookie, true)[0] != "";
             if (!signedIn)
             {
                 var login = new User.QQIdea { Title = "云图识别会员登录" };
@@ -25,7 +29,6 @@ namespace evridor
                 Shutdown();
                 return;
             }
-            User.GetCookie.UserIfoArray(Data.Cookie(), true);
             MainWindow = new MainWindow();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             MainWindow.Show();
