@@ -53,6 +53,11 @@ namespace evridor.User
             string mkey = Http2Web.JsonToStr(json, "mkey");
             string rank = Http2Web.JsonToStr(json, "rank");
             string[] userIfo = { uname, money == "" ? "0" : money, mkey, rank == "" ? "0" : rank };
+            if (json == "")
+            {
+                // 没有连上网站，不改已保存的用户信息
+                return userIfo;
+            }
             Cache.UpdateContent("uname", userIfo[0]);
             Cache.UpdateContent("money", userIfo[1]);
             Cache.UpdateContent("mkey", userIfo[2]);

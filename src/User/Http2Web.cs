@@ -65,7 +65,7 @@ namespace evridor.User
             }
             catch (Exception ex)
             {
-                Min.WriteLog(Min.GetErrLog(url, ex));
+                Min.WriteLog(Min.GetErrLog(url.Split('?')[0], ex));
                 return "";
             }
         }
@@ -143,14 +143,17 @@ namespace evridor.User
         {
             try
             {
-                using (var client = new WebClient())
+                byte[] body = Encoding.UTF8.GetBytes("mkey=" + HttpUtility.UrlEncode(key) + "&err=" + HttpUtility.UrlEncode(err) + "&servername=" + HttpUtility.UrlEncode(Data.servername));
+                var req = (HttpWebRequest)WebRequest.Create(Data.siteurl + "user/pcapp/errlogtxt.php");
+                req.Method = "POST";
+                req.UserAgent = Data.userAgent;
+                req.ContentType = "application/x-www-form-urlencoded";
+                req.Timeout = 5000;
+                using (var stream = req.GetRequestStream())
                 {
-                    client.Headers[HttpRequestHeader.UserAgent] = Data.userAgent;
-                    client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                    client.Encoding = Encoding.UTF8;
-                    string body = "mkey=" + HttpUtility.UrlEncode(key) + "&err=" + HttpUtility.UrlEncode(err) + "&servername=" + HttpUtility.UrlEncode(Data.servername);
-                    client.UploadString(Data.siteurl + "user/pcapp/errlogtxt.php", body);
+                    stream.Write(body, 0, body.Length);
                 }
+                req.GetResponse().Close();
             }
             catch (Exception ex)
             {
