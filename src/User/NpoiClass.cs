@@ -1432,8 +1432,9 @@ namespace evridor.User
                     if (baseRow > 0 && !(gettitarr.Contains(rowexporttitle)))
                     {
                         colTitIdN += 1;
-                        int colid = colTitIdN + getexcelColcount;
+                        int colid = rowtitle.LastCellNum;
                         rowtitle.CreateCell(colid).SetCellValue(rowexporttitle);
+                        gettitarr.Add(rowexporttitle);
                         InExcelBase64orWord(rowwords, iworkbook, sheet, row, extension, colid);
                     }
                     else

@@ -157,6 +157,19 @@ namespace evridor.Tests
             Assert.Equal("女", At(sheet, 3, "性别"));
         }
 
+        // 追加的多条记录各带一个表里没有的字段：每个字段要有自己的列
+        [Fact]
+        public void ImportCardExcel_AppendedRecordsWithDifferentNewFieldsKeepOwnColumns()
+        {
+            string file = Temp(".xlsx");
+            NpoiClass.ImportCardExcel(file, "{\"narr\":true,\"words\":[{\"姓名\":\"张三\"}]}", "words");
+            NpoiClass.ImportCardExcel(file, "{\"narr\":true,\"words\":[{\"姓名\":\"李四\",\"民族\":\"汉\"},{\"姓名\":\"王五\",\"住址\":\"上海\"}]}", "words");
+            var sheet = Open(file).GetSheetAt(0);
+            Assert.Equal("汉", At(sheet, 2, "民族"));
+            Assert.Equal("上海", At(sheet, 3, "住址"));
+            Assert.Null(At(sheet, 3, "民族"));
+        }
+
         // base64图片字段进图片，不进文字
         [Fact]
         public void ImportCardExcel_Base64FieldBecomesPicture()
