@@ -384,7 +384,7 @@ namespace evridor.User
                     sheet = workbook.GetSheetAt(0);
                 }
                 List<int> mergedBlankCells = new List<int>();
-                int rowcount = sheet.PhysicalNumberOfRows;
+                int rowcount = sheet.PhysicalNumberOfRows == 0 ? 0 : sheet.LastRowNum + 1;
                 int MaxColumnList = GetMaxColumnCount(sheet, rowcount);
                 int headerRowIndex = GetHeaderRow(sheet, rowsint, isjiegou, colname);
                 dataTable = WriteColumnNamesToDataTable(sheet, dataTable, headerRowIndex, MaxColumnList);

@@ -246,6 +246,19 @@ namespace evridor.Tests
             Assert.Equal(CellType.Numeric, sheet.GetRow(3).GetCell(1).CellType);
         }
 
+        // 源表的样子：标题上方有表名和空行、同名标题、单字标题；合并后标题和每一行都在
+        [Theory]
+        [InlineData("工资表;;姓名,工资;甲,100;乙,200", "姓名,工资", "甲,100|乙,200")]
+        public void ExcelHb_SourceLayoutKeepsTitlesAndEveryRow(string source, string head, string rows)
+        {
+            string hb = Temp(".xlsx");
+            Hb(Book(".xlsx", source), hb);
+            Assert.True(File.Exists(hb), "merge file not written");
+            var sheet = Open(hb).GetSheetAt(0);
+            Assert.Equal(head, Line(sheet, 0));
+            Assert.Equal(rows, string.Join("|", Enumerable.Range(1, sheet.LastRowNum).Select(r => Line(sheet, r))));
+        }
+
         [Fact]
         public void Base64SaveFile_RoundTripsBytesAndRefusesNonBase64()
         {
