@@ -443,7 +443,7 @@ namespace evridor.User
                         lastValidName = name;
                         replaceCount = 1;
                     }
-                    dt.Columns.Add(name);
+                    AddColumnToDataTable(dt, name, j);
                 }
                 //table新建列
                 if (dicdata != null)

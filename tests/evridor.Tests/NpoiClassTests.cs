@@ -249,6 +249,7 @@ namespace evridor.Tests
         // 源表的样子：标题上方有表名和空行、同名标题、单字标题；合并后标题和每一行都在
         [Theory]
         [InlineData("工资表;;姓名,工资;甲,100;乙,200", "姓名,工资", "甲,100|乙,200")]
+        [InlineData("金额,金额;1,2", "金额,金额1", "1,2")]
         public void ExcelHb_SourceLayoutKeepsTitlesAndEveryRow(string source, string head, string rows)
         {
             string hb = Temp(".xlsx");
