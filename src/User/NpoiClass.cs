@@ -181,11 +181,8 @@ namespace evridor.User
                                 string testString = dt.Columns[i].ColumnName.ToString();
                                 if (!double.TryParse(testString, out dou))
                                 {
-                                    if (testString.Length > 1)
-                                    {
-                                        cel0.SetCellValue(dt.Columns[i].ColumnName.ToString());
-                                        sheet.SetColumnWidth(i, 256 * 15);
-                                    }
+                                    cel0.SetCellValue(dt.Columns[i].ColumnName.ToString());
+                                    sheet.SetColumnWidth(i, 256 * 15);
                                 }
                             }
                         }

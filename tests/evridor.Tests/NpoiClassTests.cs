@@ -250,6 +250,7 @@ namespace evridor.Tests
         [Theory]
         [InlineData("工资表;;姓名,工资;甲,100;乙,200", "姓名,工资", "甲,100|乙,200")]
         [InlineData("金额,金额;1,2", "金额,金额1", "1,2")]
+        [InlineData("名,价;笔,2", "名,价", "笔,2")]
         public void ExcelHb_SourceLayoutKeepsTitlesAndEveryRow(string source, string head, string rows)
         {
             string hb = Temp(".xlsx");
