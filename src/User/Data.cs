@@ -104,7 +104,7 @@ namespace evridor.User
             {
                 if (double.TryParse(varue, out double _))
                 {
-                    to = int.Parse(varue);
+                    to = (int)double.Parse(varue);
                 }
             }
 
@@ -509,7 +509,7 @@ namespace evridor.User
                 string newJsonString = JsonConvert.SerializeObject(jsontoString, Formatting.Indented);
 
 
-                newJsonString = newJsonString.Replace("\r", "").Replace("\n", "").Replace(" ", "");
+                newJsonString = newJsonString.Replace("\r", "").Replace("\n", "");
 
                 File.WriteAllText(jsonfilename, newJsonString);
                 return true;
@@ -574,6 +574,7 @@ namespace evridor.User
                 try
                 {
                     var o2 = (JObject) JToken.ReadFrom(reader);
+                    if (o2[key] == null) return "";
                     value = NormalizePathIfNeeded(o2[key].ToString());
                     if (key == "OcrSavePath")
                     {
