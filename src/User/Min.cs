@@ -1236,7 +1236,7 @@ class Min
             filepathname = UpExtension(filepathname, "pdf", "doc");
         string picStamp = Path.Combine(Data.JmOcrFileLs(), GetTimeStamp() + "_picstamp.jpg");
         Pic.CopyFile(picpathname, picStamp, true);
-        string rotatedStamp = Path.Combine(Data.JmOcrFileLs(), GetTimeStamp() + "_Stamp.jpg");
+        string rotatedStamp = Path.Combine(Data.JmOcrFileLs(), RandStr() + "_Stamp.jpg");
         string figureJson = Http2Web.JsonToStr(content, "figure");
         if (NoStamp != "True" || figureJson == "null]" || figureJson == "null" || figureJson == "")
             return;

@@ -196,7 +196,8 @@ namespace evridor.User
                 {
                     if (times != 1m)
                     {
-                        image.Resize(new Percentage((double)(times * 100)));
+                        // Percentage 会被取整成整数百分比，按算好的宽高缩放
+                        image.Resize(new MagickGeometry((uint)Math.Round(image.Width * times), (uint)Math.Round(image.Height * times)) { IgnoreAspectRatio = true });
                     }
                     image.Write(outjpg, MagickFormat.Jpeg);
                 }
