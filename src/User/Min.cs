@@ -737,35 +737,35 @@ class Min
             else
                 isnum = bool.Parse(fruitDictRading);
             if (fruitDictRadingd == "")
-                isnum = false;
+                isdate = false;
             else
                 isdate = bool.Parse(fruitDictRadingd);
             if (Ridtline == "")
-                isnum = false;
+                tabline = false;
             else
                 tabline = bool.Parse(Ridtline);
             if (fruisOutline == "")
-                isnum = false;
+                isOutline = false;
             else
                 isOutline = bool.Parse(fruisOutline);
             if (fruxlshb == "")
-                isnum = false;
+                isxlshb = false;
             else
                 isxlshb = bool.Parse(fruxlshb);
             if (fruredhb == "")
-                isnum = false;
+                isredhb = false;
             else
                 isredhb = bool.Parse(fruredhb);
             if (fruitexthb == "")
-                isnum = false;
+                istexthb = false;
             else
                 istexthb = bool.Parse(fruitexthb);
             if (fruicardhb == "")
-                isnum = false;
+                iscardhb = false;
             else
                 iscardhb = bool.Parse(fruicardhb);
             if (fruibillhb == "")
-                isnum = false;
+                isbillhb = false;
             else
                 isbillhb = bool.Parse(fruibillhb);
             bool ishb = isxlshb || isredhb || istexthb || iscardhb;
@@ -2185,7 +2185,7 @@ class Min
             Regex winDatetimeReg = new Regex(@"[0-9]*[.][0-9]*[.][0-9]*");
             Regex linuDatetimeReg = new Regex(@"[0-9]*[-][0-9]*[-][0-9]*");
             string strNumRegFloat = @"^([-]|[.]|[-.]|[0-9])[0-9]*[.]*[0-9]+$";
-            string strNumRegint = @"^([-]|[0-9])[0-9]*$";
+            string strNumRegint = @"^[-]?[0-9]+$";
             Regex numberReg = new Regex("(" + strNumRegFloat + ")|(" + strNumRegint + ")");
             return !notNumberReg.IsMatch(strNumber) && !winDatetimeReg.IsMatch(strNumber) && !linuDatetimeReg.IsMatch(strNumber) && numberReg.IsMatch(strNumber);
         }
