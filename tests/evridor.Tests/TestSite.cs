@@ -15,6 +15,8 @@ namespace evridor.Tests
 
         static TestSite()
         {
+            // Mono下Magick.NET的原生库要先于libgdiplus（System.Drawing）载入，否则两份GLib冲突而崩溃
+            new ImageMagick.MagickImage(ImageMagick.MagickColors.White, 1, 1).Dispose();
             Data.siteurl = Url;
             Data.otherLoginurl = Url;
         }
