@@ -53,6 +53,10 @@ namespace evridor.User
             string mkey = Http2Web.JsonToStr(json, "mkey");
             string rank = Http2Web.JsonToStr(json, "rank");
             string[] userIfo = { uname, money == "" ? "0" : money, mkey, rank == "" ? "0" : rank };
+            if (save)
+            {
+                Data.UpJmconfig("cookie", cookie);
+            }
             if (json == "")
             {
                 // 没有连上网站，不改已保存的用户信息
@@ -65,7 +69,6 @@ namespace evridor.User
             if (save)
             {
                 Data.UpJmconfig("rank", userIfo[3]);
-                Data.UpJmconfig("cookie", cookie);
             }
             return userIfo;
         }

@@ -58,7 +58,6 @@ namespace evridor.User
                     }
                     string cookie = "DedeUserID=" + uId + ";DedeUserID__ckMd5=" + idMd5;
                     Cache.UpdateContent("cookie", cookie);
-                    Data.UpJmconfig("cookie", cookie);
                     GetCookie.UserIfoArray(cookie, true);
                     return cookie;
                 }
