@@ -46,7 +46,7 @@ namespace evridor.User {
       Data.UpJmconfig("cookie", "");
       IntPtr p = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(userPasstxt.SecurePassword);
       string ps = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(p);
-      string pstr = "&userid=" + userNametxt.Text + "&pwd=" + ps;
+      string pstr = "&userid=" + Uri.EscapeDataString(userNametxt.Text) + "&pwd=" + Uri.EscapeDataString(ps);
       if (ps == "" || userNametxt.Text == "") {
        Min.InfoMsn("用户名或密码不能为空！");
       }
@@ -334,7 +334,7 @@ namespace evridor.User {
                   _pipeServer.WaitForConnection();
                   using (StreamReader readr = new StreamReader(_pipeServer, Encoding.UTF8)) {
                       string readStr = readr.ReadLine();
-                      if (readStr.Contains("https")) {
+                      if (readStr.StartsWith("http")) {
                           RefreshData(readStr);
                       }
 
