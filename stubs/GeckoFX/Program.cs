@@ -1,6 +1,7 @@
 // 替身：登录浏览器 GeckoFX.exe（真组件是内嵌浏览器，在网页里扫码登录后把网址交回程序）。
-// 这里不打开网页：把第一个参数（登录网址）作为一行 UTF-8 文本写入命名管道 login，
+// 这里不打开网页：把用户同意后登录会落到的网址作为一行 UTF-8 文本写入命名管道 login，
 // 即 src/User/QQIdea.xaml.cs StartPipeServer 读取的内容，程序再用它取 cookie。
+// 网址带 redirect_uri（支付宝、QQ 授权页）时报告 redirect_uri 加 state 和编造的 code，否则报告原网址。
 using System;
 using System.IO;
 using System.IO.Pipes;
@@ -24,7 +25,7 @@ namespace GeckoFX
                     pipe.Connect(15000);
                     using (var writer = new StreamWriter(pipe, new UTF8Encoding(false)))
                     {
-                        writer.WriteLine(args[0]);
+                        writer.WriteLine(Landing(args[0]));
                     }
                 }
                 return 0;
@@ -34,6 +35,38 @@ namespace GeckoFX
                 Console.Error.WriteLine("登录管道连接失败：" + ex.Message);
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// 授权后跳转的网址：redirect_uri，保留它带的 state，没有时加上旁边的 state，再加编造的 code
+        /// </summary>
+        private static string Landing(string url)
+        {
+            int q = url.IndexOf('?');
+            string redirect = null;
+            string state = null;
+            foreach (string part in (q < 0 ? "" : url.Substring(q + 1).Split('#')[0]).Split('&'))
+            {
+                if (part.StartsWith("redirect_uri="))
+                {
+                    redirect = Uri.UnescapeDataString(part.Substring("redirect_uri=".Length));
+                }
+                else if (part.StartsWith("state="))
+                {
+                    state = part.Substring("state=".Length);
+                }
+            }
+            if (string.IsNullOrEmpty(redirect))
+            {
+                return url;
+            }
+            string sep = redirect.Contains("?") ? "&" : "?";
+            if (state != null && !redirect.Contains("?state=") && !redirect.Contains("&state="))
+            {
+                redirect += sep + "state=" + state;
+                sep = "&";
+            }
+            return redirect + sep + "code=" + Guid.NewGuid().ToString("N");
         }
     }
 }
