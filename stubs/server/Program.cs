@@ -1,5 +1,5 @@
 // 替身：OCR 网站服务的本机替身，供本机运行和测试用，不是真网站。
-// 用法：mono evridor-server.exe 端口 数据文件夹；只监听 http://127.0.0.1:端口/，回答都来自数据文件夹里的文件。
+// 用法：mono site-server.exe 端口 数据文件夹；只监听 http://127.0.0.1:端口/，回答都来自数据文件夹里的文件。
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -32,7 +32,7 @@ namespace evridor.Server
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("用法：evridor-server.exe 端口 数据文件夹");
+                Console.Error.WriteLine("用法：site-server.exe 端口 数据文件夹");
                 return 2;
             }
             dataDir = Path.GetFullPath(args[1]);
@@ -139,10 +139,10 @@ namespace evridor.Server
             }
             else
             {
-                // 数据文件夹里的json/html文件（账户文件除外）
+                // 数据文件夹里的json/html/php文件（账户文件除外；php文件是静态页）
                 string file = Path.GetFullPath(Path.Combine(dataDir, path));
                 string ext = Path.GetExtension(file).ToLowerInvariant();
-                if (file.StartsWith(dataDir + Path.DirectorySeparatorChar) && (ext == ".json" || ext == ".html") && route != "accounts.json" && File.Exists(file))
+                if (file.StartsWith(dataDir + Path.DirectorySeparatorChar) && (ext == ".json" || ext == ".html" || ext == ".php") && route != "accounts.json" && File.Exists(file))
                 {
                     Send(ctx, ext == ".json" ? "application/json" : "text/html", File.ReadAllText(file, Encoding.UTF8));
                 }
