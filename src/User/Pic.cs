@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -321,7 +322,25 @@ namespace evridor.User
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                using (var process = Process.Start(start))
+                Process process;
+                try
+                {
+                    process = Process.Start(start);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // soffice不在PATH上：Windows的LibreOffice安装程序不加PATH，再找Program Files下的LibreOffice\program\soffice.exe
+                    string soffice = new[] { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" }
+                        .Select(name => Environment.GetEnvironmentVariable(name)).Where(folder => !string.IsNullOrEmpty(folder))
+                        .Select(folder => Path.Combine(folder, "LibreOffice", "program", "soffice.exe")).FirstOrDefault(File.Exists);
+                    if (soffice == null)
+                    {
+                        throw;
+                    }
+                    start.FileName = soffice;
+                    process = Process.Start(start);
+                }
+                using (process)
                 {
                     process.WaitForExit();
                 }
