@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Web;
 
 namespace GeckoFX
 {
@@ -42,31 +43,26 @@ namespace GeckoFX
         /// </summary>
         private static string Landing(string url)
         {
-            int q = url.IndexOf('?');
-            string redirect = null;
-            string state = null;
-            foreach (string part in (q < 0 ? "" : url.Substring(q + 1).Split('#')[0]).Split('&'))
-            {
-                if (part.StartsWith("redirect_uri="))
-                {
-                    redirect = Uri.UnescapeDataString(part.Substring("redirect_uri=".Length));
-                }
-                else if (part.StartsWith("state="))
-                {
-                    state = part.Substring("state=".Length);
-                }
-            }
+            var query = HttpUtility.ParseQueryString(QueryOf(url));
+            string redirect = query["redirect_uri"];
             if (string.IsNullOrEmpty(redirect))
             {
                 return url;
             }
-            string sep = redirect.Contains("?") ? "&" : "?";
-            if (state != null && !redirect.Contains("?state=") && !redirect.Contains("&state="))
+            if (query["state"] != null && HttpUtility.ParseQueryString(QueryOf(redirect))["state"] == null)
             {
-                redirect += sep + "state=" + state;
-                sep = "&";
+                redirect += (redirect.Contains("?") ? "&" : "?") + "state=" + Uri.EscapeDataString(query["state"]);
             }
-            return redirect + sep + "code=" + Guid.NewGuid().ToString("N");
+            return redirect + (redirect.Contains("?") ? "&" : "?") + "code=" + Guid.NewGuid().ToString("N");
+        }
+
+        /// <summary>
+        /// 网址问号后、井号前的查询串
+        /// </summary>
+        private static string QueryOf(string url)
+        {
+            int q = url.IndexOf('?');
+            return q < 0 ? "" : url.Substring(q + 1).Split('#')[0];
         }
     }
 }
