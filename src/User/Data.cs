@@ -13,8 +13,8 @@ namespace evridor.User
 {
     internal class Data
     {
-        public static string ExePath = Directory.GetCurrentDirectory();
-        public static string configname = "config.json";
+        public static string ExePath = Path.GetDirectoryName(typeof(Data).Assembly.Location);
+        public static string configname = Path.Combine(ExePath, "config.json");
         public static string AutoUpdater = "AutoUpdater.exe";
         public static string UpUrl = "https://soft.example/dll/";
         public static string Upname = "evridor_setup.exe";
@@ -86,7 +86,7 @@ namespace evridor.User
             }
 
             var faceValue = Http2Web.RemoveAllChineseAndSymbol(ieface);
-            faceValue = faceValue.Substring(faceValue.Length - 10) + ".png";
+            faceValue = faceValue.Substring(Math.Max(0, faceValue.Length - 10)) + ".png";
             var facepngTarget = Path.Combine(MyDocPath(), "face", faceValue);
             return facepngTarget;
         }
@@ -199,6 +199,10 @@ namespace evridor.User
                 jm189cndir = Readjson("OcrSavePath");
             }
             else
+            {
+                jm189cndir = Jm189cnFile();
+            }
+            if (jm189cndir == "")
             {
                 jm189cndir = Jm189cnFile();
             }
@@ -736,6 +740,7 @@ namespace evridor.User
                 try
                 {
                     var o2 = (JObject) JToken.ReadFrom(reader);
+                    if (o2[key] == null) return "";
                     value = o2[key].ToString();
                     file.Close();
                     reader.Close();
@@ -801,6 +806,10 @@ namespace evridor.User
                     GC.WaitForPendingFinalizers();
 
                     Min.WriteLog(Min.GetErrLog(configname, ex));
+                    //配置文件损坏与缺少一样：重新下载后退出
+                    Pic.DeleteFile(configname);
+                    Min.DownloadNewFile(AutoUpdater, configname, "true");
+                    Environment.Exit(0);
                 }
             }
 
@@ -867,7 +876,7 @@ namespace evridor.User
         {
             if (IsPath(input))
             {
-                return Path.GetFullPath(new Uri(input).LocalPath)
+                return Path.GetFullPath(input)
                     .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             }
             return input;

@@ -95,6 +95,36 @@ namespace evridor.Tests
             }
         }
 
+        // 有 jmconfig.data 但没有 OcrSavePath 时，取默认保存文件夹，不是工作目录下的相对路径
+        [Fact]
+        public void OcrSavePath_WithoutEntry_UsesDefaultFolder()
+        {
+            using (var place = new DataPlace())
+            {
+                place.Set("OcrSavePath", "");
+                Data.UpJmconfig("cookie", Cookie);
+                Assert.Equal(Path.Combine(place.Dir, Data.OcrSaveDirName), Data.OcrSavePath());
+            }
+        }
+
+        // 表名是中文时去掉符号后不足十个字母，脸图名取全部
+        [Fact]
+        public void SetFaceName_ShortName_KeepsWholeName()
+        {
+            using (var place = new DataPlace())
+            {
+                Assert.Equal(Path.Combine(place.Dir, "face", "ocrface.png"), Data.SetFaceName("ocr_表格face"));
+            }
+        }
+
+        // config.json 里没有的键读出空，config.json 不能被删掉
+        [Fact]
+        public void ReadConfigjsonV_MissingKey_GivesEmpty_AndKeepsConfig()
+        {
+            Assert.Equal("", Data.ReadConfigjsonV("nokey"));
+            Assert.Equal("evridor", Data.ReadConfigjsonV("sheetname"));
+        }
+
         [Theory]
         [InlineData("42", 42)]
         [InlineData("", 0)]
