@@ -157,17 +157,23 @@ namespace evridor
                     return;
                 }
                 ServicePointManager.DefaultConnectionLimit = 50;
-                String urlstr = User.Data.siteurl + @"user/index_do.php?fmdo=login&dopost=login&gourl=" + paramsls;
+                String urlstr = User.Data.siteurl + @"user/index_do.php?fmdo=login&dopost=login&gourl=";
 
                 String cookieok = "";
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(urlstr);
-                req.Method = "GET";
-                req.ContentType = "text/html;charset=UTF-8";
+                req.Method = "POST";
+                req.ContentType = "application/x-www-form-urlencoded";
                 req.UserAgent = User.Data.userAgent;
 
                 req.CookieContainer = new CookieContainer();
                 req.CookieContainer.SetCookies(new Uri(urlstr), cookieok);
+                //用户名和密码放在正文里，不进网址
+                byte[] body = System.Text.Encoding.UTF8.GetBytes(paramsls);
+                using (System.IO.Stream reqStream = req.GetRequestStream())
+                {
+                    reqStream.Write(body, 0, body.Length);
+                }
 
                 HttpWebResponse hwrep = (HttpWebResponse)req.GetResponse();
 

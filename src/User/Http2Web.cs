@@ -36,17 +36,27 @@ namespace evridor.User
         }
 
         /// <summary>
-        /// 登录网址取回cookie并保存，加载用户信息；登录失败返回空
+        /// 登录网址取回cookie并保存，加载用户信息；登录失败返回空。
+        /// 有postData（用户名和密码）时POST在正文里，不进网址
         /// </summary>
-        public static string GetHttplogin(string url)
+        public static string GetHttplogin(string url, string postData = null)
         {
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(url);
-                req.Method = "GET";
+                req.Method = postData == null ? "GET" : "POST";
                 req.UserAgent = Data.userAgent;
                 req.Timeout = 20000;
                 req.CookieContainer = new CookieContainer();
+                if (postData != null)
+                {
+                    req.ContentType = "application/x-www-form-urlencoded";
+                    byte[] body = Encoding.UTF8.GetBytes(postData);
+                    using (Stream reqStream = req.GetRequestStream())
+                    {
+                        reqStream.Write(body, 0, body.Length);
+                    }
+                }
                 using (var rep = (HttpWebResponse)req.GetResponse())
                 {
                     var cookies = req.CookieContainer.GetCookies(rep.ResponseUri);

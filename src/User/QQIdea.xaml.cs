@@ -51,8 +51,8 @@ namespace evridor.User {
        Min.InfoMsn("用户名或密码不能为空！");
       }
       else {
-       string jmurl = Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=" + pstr;
-       string jump = Http2Web.GetHttplogin(jmurl);
+       string jmurl = Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=";
+       string jump = Http2Web.GetHttplogin(jmurl, pstr);
        if (jump == "" || jump == null) {
         Min.InfoMsn("用户名或密码错误！");
         if (_count > 10) {
@@ -334,7 +334,7 @@ namespace evridor.User {
                   _pipeServer.WaitForConnection();
                   using (StreamReader readr = new StreamReader(_pipeServer, Encoding.UTF8)) {
                       string readStr = readr.ReadLine();
-                      if (readStr.StartsWith("http")) {
+                      if (readStr != null && readStr.StartsWith("http")) {
                           RefreshData(readStr);
                       }
 

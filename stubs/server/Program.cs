@@ -70,7 +70,14 @@ namespace evridor.Server
 
             if (route == "user/index_do.php" && query["fmdo"] == "login" && query["dopost"] == "login")
             {
-                // 用户名密码登录
+                // 用户名密码登录：网址或POST正文里的userid和pwd
+                if (ctx.Request.HasEntityBody)
+                {
+                    using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                    {
+                        query.Add(HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8));
+                    }
+                }
                 string pwd = query["pwd"];
                 var account = Accounts().FirstOrDefault(a => !string.IsNullOrEmpty(pwd) && (string)a["userid"] == query["userid"] && (string)a["pwd"] == pwd);
                 if (account == null)

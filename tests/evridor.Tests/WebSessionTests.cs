@@ -47,15 +47,28 @@ namespace evridor.Tests
             File.WriteAllText(file, accounts.ToString(), new UTF8Encoding(false));
         }
 
-        private static string LoginUrl(string pwd)
+        /// <summary>
+        /// 与登录窗相同：用户名和密码放在POST正文里，不进网址
+        /// </summary>
+        private static string PostLogin(string pwd)
         {
-            return Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=&userid=" + Uri.EscapeDataString(UserId) + "&pwd=" + Uri.EscapeDataString(pwd);
+            return Http2Web.GetHttplogin(Data.siteurl + "user/index_do.php?fmdo=login&dopost=login&gourl=",
+                "&userid=" + Uri.EscapeDataString(UserId) + "&pwd=" + Uri.EscapeDataString(pwd));
         }
 
         private static string Login()
         {
             AddAccount();
-            return Http2Web.GetHttplogin(LoginUrl(Pwd));
+            return PostLogin(Pwd);
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         [Fact]
@@ -75,7 +88,35 @@ namespace evridor.Tests
         {
             AddAccount();
 
-            Assert.Equal("", Http2Web.GetHttplogin(LoginUrl("错误密码")));
+            Assert.Equal("", PostLogin("错误密码"));
+        }
+
+        // 网址会留在服务器和代理的日志里：请求网址里不能有密码
+        [Fact]
+        public void GetHttplogin_SendsPasswordInBody_NotInUrl()
+        {
+            string site = Data.siteurl;
+            Data.siteurl = "http://127.0.0.1:" + FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(Data.siteurl);
+            listener.Start();
+            try
+            {
+                var login = System.Threading.Tasks.Task.Run(() => PostLogin(Pwd));
+                var ctx = listener.GetContext();
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                ctx.Response.Close();
+
+                Assert.Equal("", login.Result);
+                Assert.Equal("POST", ctx.Request.HttpMethod);
+                Assert.DoesNotContain("pwd", ctx.Request.RawUrl);
+                Assert.Contains("&pwd=" + Uri.EscapeDataString(Pwd), body);
+            }
+            finally
+            {
+                listener.Close();
+                Data.siteurl = site;
+            }
         }
 
         [Fact]
@@ -144,15 +185,11 @@ namespace evridor.Tests
         {
             string cookie = Login();
             string site = Data.siteurl;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Data.siteurl = "http://127.0.0.1:" + port + "/";
+            Data.siteurl = "http://127.0.0.1:" + FreePort() + "/";
             try
             {
                 Assert.Equal(Empty, GetCookie.UserIfoArray(cookie));
-                Assert.Equal("", Http2Web.GetHttplogin(LoginUrl(Pwd)));
+                Assert.Equal("", PostLogin(Pwd));
             }
             finally
             {
