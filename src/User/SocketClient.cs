@@ -20,7 +20,7 @@ namespace evridor.User
         {
             IPAddress ip = IPAddress.Parse(serverIp);
             //4.创建Socket对象  客户端仅仅负责通信 采用流式作为传输方式 使用tcp协议
-            Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            using Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
                 //5.连接服务器  创建一个包含IP地址和端口的EndPoint对象
