@@ -44,10 +44,7 @@ namespace evridor.User
                     foreach (string shname in sheetnamelist)
                     {
                         string sheetname = shname.TrimEnd('$');
-                        if (isjiegou)
-                        {
-                            dtexcel = ExcelToTableForXLSX(pathString, sheetname, rowsint, isjiegou, colname);
-                        }
+                        dtexcel = ExcelToTableForXLSX(pathString, sheetname, rowsint, isjiegou, colname);
                         if (dtexcel != null && dtexcel.Rows.Count > 0)
                         {
                             DataTableHbxls(dtexcel, xlsHbPath, isjiegou, isdate, isnum);
