@@ -1956,7 +1956,11 @@ namespace evridor.User
             for (int inputRow = detectionResult.FirstDataRow; inputRow <= detectionResult.LastDataRow; inputRow++)
             {
                 IRow sourceRow = inputSheet.GetRow(inputRow);
-                if (sourceRow == null) continue;
+                if (sourceRow == null)
+                {
+                    rowsProcessed++; // 缺失的行留空，行号与合并区域保持一致
+                    continue;
+                }
 
                 IRow newRow = outputSheet.CreateRow(outputStartRow + rowsProcessed);
 

@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using evridor.User;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using NPOI.HSSF.UserModel;
 using Xunit;
@@ -259,6 +261,42 @@ namespace evridor.Tests
             var sheet = Open(hb).GetSheetAt(0);
             Assert.Equal(head, Line(sheet, 0));
             Assert.Equal(rows, string.Join("|", Enumerable.Range(1, sheet.LastRowNum).Select(r => Line(sheet, r))));
+        }
+
+        // ExcelListHb、MergeExcelFilesStr要WPF的进度条，Mono下不能调用；这里按它们的步骤对每个文件调用ProcessExcelFile
+        private static XSSFWorkbook ListHb(params string[] files)
+        {
+            var wb = new XSSFWorkbook();
+            ISheet sheet = wb.CreateSheet("合并");
+            int row = 0;
+            MethodInfo process = typeof(NpoiClass).GetMethod("ProcessExcelFile", BindingFlags.NonPublic | BindingFlags.Static);
+            foreach (string file in files)
+            {
+                object[] args = { file, wb, sheet, row };
+                process.Invoke(null, args);
+                wb = (XSSFWorkbook)args[1];
+                sheet = (ISheet)args[2];
+                row = (int)args[3];
+            }
+            return wb;
+        }
+
+        // 源表中间缺行：行照原位置复制，合并区域落在同样的行上，下一个文件接在后面
+        [Fact]
+        public void ExcelListHb_MissingRowKeepsMergedRegionOnItsRows()
+        {
+            string src = Book(".xlsx", "名称,数量;;合计,5;,6");
+            IWorkbook wb = Open(src);
+            wb.GetSheetAt(0).AddMergedRegion(new CellRangeAddress(2, 3, 0, 0));
+            using (var fs = File.Create(src)) wb.Write(fs);
+
+            var sheet = ListHb(src, src).GetSheetAt(0);
+            Assert.Equal("合计,5", Line(sheet, 2));
+            Assert.Equal(",6", Line(sheet, 3));
+            Assert.Equal("合计,5", Line(sheet, 6));
+            var regions = Enumerable.Range(0, sheet.NumMergedRegions).Select(i => sheet.GetMergedRegion(i))
+                .Select(r => r.FirstRow + "-" + r.LastRow + ":" + r.FirstColumn + "-" + r.LastColumn).ToList();
+            Assert.Equal(new List<string> { "2-3:0-0", "6-7:0-0" }, regions);
         }
 
         [Fact]
