@@ -1862,7 +1862,7 @@ namespace evridor.User
                         // 检测实际数据区域
                         DataDetectionResult detectionResult = DetectDataRegion(currentSheet);
                         // 处理数据并获取样式缓存
-                        Dictionary<CellAddress, ICellStyle> styleCache;
+                        Dictionary<short, ICellStyle> styleCache;
                         int dataRows = ProcessSheetData(currentSheet, outputSheet, globalRowIndex, detectionResult, out styleCache);
                         // 处理合并单元格
                         AdjustMergedRegions(currentSheet, outputSheet, globalRowIndex, detectionResult, dataRows);
@@ -1888,6 +1888,7 @@ namespace evridor.User
         private static XSSFWorkbook ConvertHSSFtoXSSF(HSSFWorkbook hssfWorkbook)
         {
             XSSFWorkbook xssfWorkbook = new XSSFWorkbook();
+            Dictionary<short, ICellStyle> styleCache = new Dictionary<short, ICellStyle>();
             // 复制每个sheet
             for (int i = 0; i < hssfWorkbook.NumberOfSheets; i++)
             {
@@ -1925,14 +1926,18 @@ namespace evridor.User
                                 newCell.SetCellValue(originalCell.ToString());
                                 break;
                         }
-                        // 复制样式
-                        ICellStyle newStyle = xssfWorkbook.CreateCellStyle();
+                        // 复制样式（每种原样式只建一个）
                         ICellStyle originalStyle = originalCell.CellStyle;
-                        newStyle.Alignment = originalStyle.Alignment;
-                        newStyle.VerticalAlignment = originalStyle.VerticalAlignment;
-                        newStyle.FillForegroundColor = originalStyle.FillForegroundColor;
-                        newStyle.FillPattern = originalStyle.FillPattern;
-                        newCell.CellStyle = newStyle;
+                        if (!styleCache.ContainsKey(originalStyle.Index))
+                        {
+                            ICellStyle newStyle = xssfWorkbook.CreateCellStyle();
+                            newStyle.Alignment = originalStyle.Alignment;
+                            newStyle.VerticalAlignment = originalStyle.VerticalAlignment;
+                            newStyle.FillForegroundColor = originalStyle.FillForegroundColor;
+                            newStyle.FillPattern = originalStyle.FillPattern;
+                            styleCache[originalStyle.Index] = newStyle;
+                        }
+                        newCell.CellStyle = styleCache[originalStyle.Index];
                     }
                 }
                 // 复制合并区域
@@ -1946,9 +1951,9 @@ namespace evridor.User
             return xssfWorkbook;
         }
         // 处理工作表数据
-        private static int ProcessSheetData(ISheet inputSheet, ISheet outputSheet, int outputStartRow, DataDetectionResult detectionResult, out Dictionary<CellAddress, ICellStyle> styleCache)
+        private static int ProcessSheetData(ISheet inputSheet, ISheet outputSheet, int outputStartRow, DataDetectionResult detectionResult, out Dictionary<short, ICellStyle> styleCache)
         {
-            styleCache = new Dictionary<CellAddress, ICellStyle>();
+            styleCache = new Dictionary<short, ICellStyle>();
             int rowsProcessed = 0;
             if (!detectionResult.HasData) return rowsProcessed;
 
@@ -2019,17 +2024,17 @@ namespace evridor.User
                             break;
                     }
 
-                    // 复制单元格样式（使用缓存避免重复创建）
-                    CellAddress srcCellAddress = new CellAddress(inputRow, j);
-                    if (!styleCache.ContainsKey(srcCellAddress))
+                    // 复制单元格样式（按源样式缓存，避免重复创建）
+                    short srcStyleIndex = srcCell.CellStyle.Index;
+                    if (!styleCache.ContainsKey(srcStyleIndex))
                     {
                         ICellStyle newStyle = outputSheet.Workbook.CreateCellStyle();
                         newStyle.CloneStyleFrom(srcCell.CellStyle);
                         // 保持换行符转换
                         newStyle.WrapText = srcCell.CellStyle.WrapText;
-                        styleCache[srcCellAddress] = newStyle;
+                        styleCache[srcStyleIndex] = newStyle;
                     }
-                    newCell.CellStyle = styleCache[srcCellAddress];
+                    newCell.CellStyle = styleCache[srcStyleIndex];
                 }
 
                 rowsProcessed++;

@@ -299,6 +299,27 @@ namespace evridor.Tests
             Assert.Equal(new List<string> { "2-3:0-0", "6-7:0-0" }, regions);
         }
 
+        // 每种源样式只建一个新样式（不是每个单元格一个），样式仍跟着各自的单元格
+        [Theory]
+        [InlineData(".xlsx")]
+        [InlineData(".xls")]
+        public void ExcelListHb_OneStylePerSourceStyle(string ext)
+        {
+            string src = Book(ext, "名称,数量,单价;笔,2,1.5;纸,3,0.5;墨,5,8");
+            IWorkbook wb = Open(src);
+            ICellStyle center = wb.CreateCellStyle();
+            center.Alignment = HorizontalAlignment.Center;
+            wb.GetSheetAt(0).GetRow(0).GetCell(1).CellStyle = center;
+            using (var fs = File.Create(src)) wb.Write(fs);
+
+            var outwb = ListHb(src);
+            var sheet = outwb.GetSheetAt(0);
+            Assert.Equal("墨,5,8", Line(sheet, 3));
+            Assert.Equal(HorizontalAlignment.Center, sheet.GetRow(0).GetCell(1).CellStyle.Alignment);
+            Assert.NotEqual(HorizontalAlignment.Center, sheet.GetRow(0).GetCell(0).CellStyle.Alignment);
+            Assert.True(outwb.NumCellStyles <= 3, outwb.NumCellStyles + " styles for 2 source styles");
+        }
+
         [Fact]
         public void Base64SaveFile_RoundTripsBytesAndRefusesNonBase64()
         {
