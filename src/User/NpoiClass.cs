@@ -1100,7 +1100,10 @@ namespace evridor.User
                     RegionUtil.SetBorderRight((int)BorderStyle.Thin, cellRangeAddress, sheet, xlsfile);
                     RegionUtil.SetBorderTop((int)BorderStyle.Thin, cellRangeAddress, sheet, xlsfile);
                 }
-                sheet.AddMergedRegion(cellRangeAddress);
+                if (cellRangeAddress.NumberOfCells > 1) //单个单元格不合并
+                {
+                    sheet.AddMergedRegion(cellRangeAddress);
+                }
             }
             // 设置行高
             foreach (var entry in rowHeightMap)

@@ -129,6 +129,7 @@ namespace evridor.Tests
             Assert.Contains("0-1:0-0", regions);
             Assert.Contains("3-4:0-0", regions);
             Assert.Contains("5-5:0-1", regions);
+            Assert.Equal(4, regions.Count); // a、b各占一格，不是合并区域
             Assert.Equal("一\n二\n三,a", Line(sheet, 0));
             Assert.Equal("b", sheet.GetRow(4).GetCell(1).ToString());
             Assert.Equal("尾", sheet.GetRow(5).GetCell(0).ToString());
