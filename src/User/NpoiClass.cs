@@ -1510,15 +1510,15 @@ namespace evridor.User
                     }
                     sheet = xlsfilex.GetSheetAt(0);
                     sheet1 = xlsfilex.GetSheetAt(1);
-                    InTitelsData1(sheet, newjson, "fpword", rowstart);
-                    InTitelsDataN(sheet1, newjson, "goods", rowgoodstart);
+                    InTitelsData1(sheet, newjson, "fpword", rowstart, xlsfilex, extension);
+                    InTitelsDataN(sheet1, newjson, "goods", rowgoodstart, xlsfilex, extension);
                 }
                 else
                 {
                     sheet = xlsfilex.CreateSheet("发票信息");
                     sheet1 = xlsfilex.CreateSheet("商品信息");
-                    InTitelsData1(sheet, newjson, "fpword");
-                    InTitelsDataN(sheet1, newjson, "goods");
+                    InTitelsData1(sheet, newjson, "fpword", 0, xlsfilex, extension);
+                    InTitelsDataN(sheet1, newjson, "goods", 0, xlsfilex, extension);
                 }
                 //注：如果出现写入中被滞留的流需要使用到
                 using (FileStream fs = File.OpenWrite(filename))
