@@ -1541,7 +1541,7 @@ namespace evridor.User
             try
             {
                 IRow headerRow = sheet.GetRow(0);
-                int column1_leg = headerRow.LastCellNum; //覆盖更新列数
+                int column1_leg = headerRow?.LastCellNum ?? 0; //覆盖更新列数
                 if (headerRow != null)
                 {
                     for (int i = 0; i < column1_leg; i++)
