@@ -914,6 +914,7 @@ namespace evridor.User
             }
             catch (Exception ex)
             {
+                fout?.Close();
                 Min.InfoMsn("本地保存文件失败，将重新从官网下载程序后卸载重装或联系jm189.cn解决！");
                 Min.OpenUrl(Data.dowmcounturl);
                 Min.WriteLog(Min.GetErrLog(excelfile, ex));
