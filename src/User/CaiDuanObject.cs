@@ -62,6 +62,8 @@ namespace evridor.User
                 }
               
             }
+            if (format == null)
+                return;
 
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
