@@ -68,7 +68,8 @@ namespace evridor.User
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
 
-                format.Items.Clear();
+                if (format.ItemsSource == null)
+                    format.Items.Clear();
                 format.ItemsSource = formatArr;
                 var s = format.SelectedItem as Item;
                 if (s == null)
