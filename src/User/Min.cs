@@ -126,7 +126,7 @@ class Min
                 {
                     str = ((Array)e.Data.GetData(DataFormats.FileDrop)).GetValue(i).ToString();
                     var dirinfo = new DirectoryInfo(str);
-                    if (dirinfo.Attributes == FileAttributes.Directory)
+                    if ((dirinfo.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
                     {
                         Folder(lvMain, pb, tb, str, FileE, grid);
                     }
