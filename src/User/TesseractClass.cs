@@ -19,7 +19,7 @@ namespace evridor.User {
      }
 
      engine = new Tesseract.TesseractEngine("tessdata", "melvito_hb_new", Tesseract.EngineMode.Default);
-     bitmap = new System.Drawing.Bitmap(System.Drawing.Image.FromFile(jpgFilePathName));
+     using (var image = System.Drawing.Image.FromFile(jpgFilePathName)) bitmap = new System.Drawing.Bitmap(image);
      page = engine.Process(bitmap);
      int rotate;
      float confidence;
