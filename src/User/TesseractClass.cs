@@ -24,6 +24,7 @@ namespace evridor.User {
      int rotate;
      float confidence;
      page.DetectBestOrientation(out rotate, out confidence);
+     page.Dispose();
      engine.Dispose();
      bitmap.Dispose();
      if (rotate == 90) {
@@ -36,6 +37,7 @@ namespace evridor.User {
     }
     catch (System.Exception e) {
      Min.WriteLog(Min.GetErrLog(jpgFilePathName, e));
+     page?.Dispose();
      engine?.Dispose();
      bitmap?.Dispose();
      Cache.UpdateContent("angle", "999");
