@@ -1540,6 +1540,7 @@ class Min
             picheight = (int)pic.Height;
             if (picwidth < Data.maxJpgZip && picheight < Data.maxJpgZip)
             {
+                pic.Dispose();
                 return ratio_wh;
             }
             //图片窄了或全评效果识别文字区域小
