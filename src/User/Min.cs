@@ -1661,7 +1661,7 @@ class Min
             }
             extName = Path.GetExtension(file).ToLower();
             filename = Path.GetFileName(file);
-            SubFileStr = file.Substring(file.Length - 6, 6);
+            SubFileStr = file.Substring(Math.Max(0, file.Length - 6));
             if (!SubFileStr.Contains("."))//检查后6位为.次级文件均为文件夹添加等号
             {
                 Pic.CreateFolder(file);
@@ -1706,7 +1706,7 @@ class Min
                {
                    extName = Path.GetExtension(file).ToLower();
                    filename = Path.GetFileName(file);
-                   SubFileStr = file.Substring(file.Length - 6, 6);
+                   SubFileStr = file.Substring(Math.Max(0, file.Length - 6));
                    if (!SubFileStr.Contains("."))//检查后6位为.次级文件均为文件夹添加等号
                    {
                        Pic.CreateFolder(file);
