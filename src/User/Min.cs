@@ -1372,6 +1372,7 @@ class Min
         }
         catch (Exception er)
         {
+            img?.Dispose();
             InfoMsn("添加文件或图片失败，可能格式不支持");
             Application.Current.Dispatcher.Invoke(() => { pb.Visibility = Visibility.Hidden; tb.Visibility = Visibility.Hidden; });
             ExMsnStr(er.ToString());
