@@ -63,13 +63,17 @@ namespace evridor.User
               
             }
             if (format == null)
+            {
                 return;
+            }
 
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
 
                 if (format.ItemsSource == null)
+                {
                     format.Items.Clear();
+                }
                 format.ItemsSource = formatArr;
                 var s = format.SelectedItem as Item;
                 if (s == null)
