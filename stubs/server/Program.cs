@@ -71,13 +71,7 @@ namespace evridor.Server
             if (route == "user/index_do.php" && query["fmdo"] == "login" && query["dopost"] == "login")
             {
                 // 用户名密码登录：网址或POST正文里的userid和pwd
-                if (ctx.Request.HasEntityBody)
-                {
-                    using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                    {
-                        query.Add(HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8));
-                    }
-                }
+                query.Add(Form(ctx));
                 string pwd = query["pwd"];
                 var account = Accounts().FirstOrDefault(a => !string.IsNullOrEmpty(pwd) && (string)a["userid"] == query["userid"] && (string)a["pwd"] == pwd);
                 if (account == null)
@@ -124,14 +118,7 @@ namespace evridor.Server
             else if (route == "user/pcapp/errlogtxt.php")
             {
                 // 错误日志：GET的buydj，POST的mkey和err，一行追加到errlog.txt
-                var form = new NameValueCollection();
-                if (ctx.Request.HasEntityBody)
-                {
-                    using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                    {
-                        form = HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8);
-                    }
-                }
+                var form = Form(ctx);
                 var parts = new List<string>();
                 foreach (var pair in new[] { Tuple.Create("buydj", query), Tuple.Create("mkey", form), Tuple.Create("err", form) })
                 {
@@ -158,6 +145,21 @@ namespace evridor.Server
                     ctx.Response.StatusCode = 404;
                     Send(ctx, "text/html", "<p>404 没有这个页面</p>");
                 }
+            }
+        }
+
+        /// <summary>
+        /// POST正文里的表单字段，没有正文时为空
+        /// </summary>
+        private static NameValueCollection Form(HttpListenerContext ctx)
+        {
+            if (!ctx.Request.HasEntityBody)
+            {
+                return new NameValueCollection();
+            }
+            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+            {
+                return HttpUtility.ParseQueryString(reader.ReadToEnd(), Encoding.UTF8);
             }
         }
 
