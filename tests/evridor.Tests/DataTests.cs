@@ -14,7 +14,7 @@ namespace evridor.Tests
             TestSite.Use();
         }
 
-        // J19：没有 jmconfig.data 时读出空并建好文件，写入、追加、不覆盖/覆盖都能读回
+        // 没有 jmconfig.data 时读出空并建好文件，写入、追加、不覆盖/覆盖都能读回
         [Fact]
         public void Jmconfig_CreateWriteAddReadBack()
         {

@@ -12,7 +12,7 @@ namespace evridor.Tests
             TestSite.Use();
         }
 
-        // J21：日志落在 JmOcrSavePath()[0]/log/OperationLog/yyyyMM/logdd.log，只记第一行，太短的不记
+        // 日志落在 JmOcrSavePath()[0]/log/OperationLog/yyyyMM/logdd.log，只记第一行，太短的不记
         [Fact]
         public void WriteLog_AppendsFirstLineToTodaysLog()
         {

@@ -12,7 +12,7 @@ namespace evridor.Tests
             TestSite.Use();
         }
 
-        // J18：NotTif 以 “文件名.扩展名0” 登记，列表以 “….jpg” 查询；路径取 PicHandle 放进 Cache 的 “名_path”
+        // NotTif 以 “文件名.扩展名0” 登记，列表以 “….jpg” 查询；路径取 PicHandle 放进 Cache 的 “名_path”
         [Fact]
         public void UpdateOcrStatus_RecordsPathTimeAndStatus_KeepsRecognised_Removes()
         {

@@ -39,7 +39,7 @@ namespace evridor.Tests
             Assert.Equal(page, Pic.FilePage(name));
         }
 
-        // J20：长图切成不高于 Data.cutAuto 的几张，普通图原样返回，坏图 null
+        // 长图切成不高于 Data.cutAuto 的几张，普通图原样返回，坏图 null
         [Fact]
         public void CutImageAuto_CutsLongPicture_KeepsNormal_NullWhenBroken()
         {
@@ -144,7 +144,7 @@ namespace evridor.Tests
             using (var fs = File.OpenRead(file)) return new XWPFDocument(fs);
         }
 
-        // J20：识别结果里的 figure 区域从原图切下，按 TimesW/TimesH 换成磅，浮动插进 docx、画进 pdf
+        // 识别结果里的 figure 区域从原图切下，按 TimesW/TimesH 换成磅，浮动插进 docx、画进 pdf
         [Theory]
         [InlineData(".docx")]
         [InlineData(".pdf")]

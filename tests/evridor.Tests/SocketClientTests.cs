@@ -38,7 +38,7 @@ namespace evridor.Tests
             return captured.ToString();
         }
 
-        // J22：服务端收到客户端的消息，客户端读到服务端的回复
+        // 服务端收到客户端的消息，客户端读到服务端的回复
         [Fact]
         public void Start_SendsMessage_AndReadsReply()
         {
