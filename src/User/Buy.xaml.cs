@@ -29,7 +29,7 @@ namespace evridor.User
             InitializeComponent();
             var buyurl = Data.siteurl + "user/pcapp/errlogtxt.php?buydj=ok&servername=" + Data.servername;
             GetCookie.HttpReturn(buyurl, Data.Cookie(), false);
-            Loaded += MainWindow_Loaded;
+            Loaded += Window_Loaded;
         }
 
         //金额选择事件
@@ -73,7 +73,7 @@ namespace evridor.User
             }
         }
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             DataContext = this;
             var jsonGetBuycai = GetCookie.HttpReturn(Data.siteurl + "user/appm/buytaocanup.json", "", false);
