@@ -174,8 +174,8 @@ namespace evridor.User {
   /// <param name="sender"></param>
   /// <param name="e"></param>
   private void Zfblogin_Click(object sender, RoutedEventArgs e) {
-   string gettesss = GetLoginid();
-   string url = "https://openauth.alipay.com/oauth2/publicAppAuthorize.htm?app_id=YOUR_ALIPAY_APP_ID&scope=auth_user&redirect_uri=" + Data.siteurl + "user/login.ali.pc.php?state=" + gettesss;
+   string loginid = GetLoginid();
+   string url = "https://openauth.alipay.com/oauth2/publicAppAuthorize.htm?app_id=YOUR_ALIPAY_APP_ID&scope=auth_user&redirect_uri=" + Data.siteurl + "user/login.ali.pc.php?state=" + loginid;
    Application.Current.Dispatcher.BeginInvoke(new Action(() => {
     OtherLogin(url);
    }));
