@@ -87,14 +87,12 @@ namespace evridor.User
 
             var faceValue = Http2Web.RemoveAllChineseAndSymbol(ieface);
             faceValue = faceValue.Substring(Math.Max(0, faceValue.Length - 10)) + ".png";
-            var facepngTarget = Path.Combine(MyDocPath(), "face", faceValue);
-            return facepngTarget;
+            return Path.Combine(MyDocPath(), "face", faceValue);
         }
 
         public static string Sjint()
         {
-            string sjint = DateTime.Now.ToString("MMddHHmmss") + new Random().Next(100, 999);
-            return sjint;
+            return DateTime.Now.ToString("MMddHHmmss") + new Random().Next(100, 999);
         }
 
         public static int DataStingToint(string varue)
@@ -113,26 +111,22 @@ namespace evridor.User
 
         public static int Rank()
         {
-            int irank = 0;
             string srank = Cache.GetCache("rank");
             if (srank.Length < 2)
             {
                 srank = Readjson("rank");
             }
 
-            irank = DataStingToint(srank);
-            return irank;
+            return DataStingToint(srank);
         }
 
         public static int Money()
         {
-            int imoney = DataStingToint(Cache.GetCache("money"));
-            return imoney;
+            return DataStingToint(Cache.GetCache("money"));
         }
         public static string Mkey()
         {
-            string mkey = Cache.GetCache("mkey");
-            return mkey;
+            return Cache.GetCache("mkey");
         }
         public static string Cookie()
         {
@@ -146,9 +140,7 @@ namespace evridor.User
         }
         public static string Uname()
         {
-            string value = Cache.GetCache("uname");
-
-            return value;
+            return Cache.GetCache("uname");
         }
         //mid
         public static string Mid()
@@ -163,27 +155,23 @@ namespace evridor.User
         }
         public static string Url()
         {
-            string value = Cache.GetCache($"djurl");
-            return value;
+            return Cache.GetCache("djurl");
         }
 
         public static string Rankinfo()
         {
-            string value = Cache.GetCache($"rankinfo");
-            return value;
+            return Cache.GetCache("rankinfo");
         }
 
 
         public static string Picpathname()
         {
-            string value = Cache.GetCache($"picpathname");
-            return value;
+            return Cache.GetCache("picpathname");
         }
 
         public static string LanguageText()
         {
-            string value = Cache.GetCache("LanguageText").ToString();
-            return value;
+            return Cache.GetCache("LanguageText");
         }
 
         public static string OcrSavePath()
@@ -238,11 +226,7 @@ namespace evridor.User
 
         public static string HbName()
         {
-            var lujing = "";
-
-            lujing = sheetname + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
-
-            return lujing;
+            return sheetname + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
         }
         public static string Pdf2FlilePath()
         {
@@ -275,8 +259,7 @@ namespace evridor.User
 
         public static string Jm189cnFile()
         {
-            string temp_file = JmOcrResultSaveFile()[2];
-            return temp_file;
+            return JmOcrResultSaveFile()[2];
         }
 
         public static string[] JmOcrSavePath()
@@ -556,8 +539,7 @@ namespace evridor.User
         public static string SetJmconfigFileName(string jsondata = "jmconfig.data")
         {
             Pic.CreateFolder(MyDocPath());
-            string jsonfilename = Path.Combine(MyDocPath(), jsondata);
-            return jsonfilename;
+            return Path.Combine(MyDocPath(), jsondata);
         }
 
         public static string Readjson(string key)
@@ -823,9 +805,8 @@ namespace evridor.User
                 "sheetname", "exetitle", "servername",
                     "loadingpng"
                 };
-           
-            var dictconfig = ReadConfigjsonArr(configArr);
-            return dictconfig;
+
+            return ReadConfigjsonArr(configArr);
         }
 
 
