@@ -67,7 +67,7 @@ class Min
         catch (Exception er)
         {
             NotVipMsn(pb, tb, "用户取消或扫描仪不支持或未连接!" + er.Message);
-            if (!er.Message.ToString().Contains("HRESULT:0x80210015"))
+            if (!er.Message.Contains("HRESULT:0x80210015"))
             {
                 WriteLog(GetErrLog("", er));
             }
@@ -602,8 +602,8 @@ class Min
     /// <returns></returns>
     public static string SetUpFileName(string jpgname, string filedir, string Extension)
     {
-        string Cacheget = Path.GetFileNameWithoutExtension(jpgname); string OcrFileName = filedir;
-        string ocrfile = Path.Combine(OcrFileName, Min.OcrFileName(Cacheget, Pic.FilePage(jpgname)) + "." + Extension);
+        string Cacheget = Path.GetFileNameWithoutExtension(jpgname);
+        string ocrfile = Path.Combine(filedir, Min.OcrFileName(Cacheget, Pic.FilePage(jpgname)) + "." + Extension);
         return ocrfile;
     }
     /// <summary>
@@ -848,9 +848,7 @@ class Min
         }
         catch (Exception er)
         {
-            string strG = "SetFileName_Ex:";
-            Exception er1 = er;
-            Console.WriteLine(strG + er1);
+            Console.WriteLine("SetFileName_Ex:" + er);
             Min.WriteLog(GetErrLog("", er));
         }
         return fileName;
@@ -913,9 +911,7 @@ class Min
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            string strG = "WriteText_ex:";
-            Exception er1 = er;
-            Console.WriteLine(strG + er1);
+            Console.WriteLine("WriteText_ex:" + er);
             Min.WriteLog(GetErrLog(sFileName, er));
         }
         return false;
@@ -1769,7 +1765,7 @@ class Min
     /// <returns></returns>
     public static string RandStr()
     {
-        return Guid.NewGuid().ToString("N").ToString();
+        return Guid.NewGuid().ToString("N");
     }
     #region 记录日志错误日志输出方法
     /// <summary>
@@ -1831,8 +1827,7 @@ class Min
     /// <returns></returns>
     public static int SetCloseExe(string exe, bool isclose)
     {
-        int rundll32 = 0;
-        return rundll32;
+        return 0;
     }
 
     /// <summary>
@@ -1889,9 +1884,7 @@ class Min
     /// <param name="targetVersion"></param>
     public static void CheckAndDownloadDll(string dllFileName, string targetVersion)
     {
-        bool result;
-        result = Min.IsVersionValid(dllFileName, targetVersion);
-        if (!result)
+        if (!Min.IsVersionValid(dllFileName, targetVersion))
         {
             DownloadNewFile(Data.AutoUpdater, dllFileName, "true");
             var dd1l = dllFileName + "版本过低，点击确定下载";
@@ -2199,9 +2192,8 @@ class Min
     /// <param name="date"></param>
     public static Boolean IsDate(string date)
     {
-        Boolean rtn = false;
         DateTime D1;
-        return rtn = DateTime.TryParse(date, out D1);
+        return DateTime.TryParse(date, out D1);
     }
     /// <summary>
     /// 把str转int，q无法转int时获得值0
@@ -2446,11 +2438,9 @@ class Min
             int ItemsCount = lvMain.Items.Count;
             if (ItemsCount < 1)
                 return false;
-            List<object> jsonList = new List<object>();
             for (int i = 0; i < ItemsCount; i++)
             {
-                string result1 = lvMain.Items[i].ToString();
-                var filename = Min.ParseString(result1)["FileName"];
+                var filename = Min.ParseString(lvMain.Items[i].ToString())["FileName"];
                 bool Ocrstatus = OcrStatusManager.GetOcrStatus(filename);
                 if (Ocrstatus)
                     return true;
