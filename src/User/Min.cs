@@ -571,15 +571,15 @@ class Min
                         OcrZt = "等待识别"; OcrSE = "提交识别"; ocrdoubled = "提交识别"; DelFileOcr = "等待提交识别"; Valued = 0;
                     }
                     string docpicname = dirinfo.Name;
-                    string getpiciddd = ListPicName(dirinfo.Name)[0];
+                    string picname = ListPicName(dirinfo.Name)[0];
                     var filecount = Cache.GetCache("filecount");
                     var filecounnt = Data.DataStingToint(filecount);
-                    if (int.TryParse(getpiciddd, out int ok) && filecount != "" && filecounnt < 2)
+                    if (int.TryParse(picname, out int ok) && filecount != "" && filecounnt < 2)
                     {
                         picid = ok;
                     }
 
-                    lvMain.Items.Add(new { id = picid, FileName = docpicname, Picname = getpiciddd, Picsize = ListPicName(dirinfo.Name)[1], CreationTime = dirinfo.CreationTime, Path = dirinfo.FullName, Length = (dirinfo.Length / 1024) + " KB", OcrSE = OcrSE, OcrDoubled = ocrdoubled, lastModificationTime = lastModifiedtime, DelFileOcr = DelFileOcr, Value = Valued, OcrZt = OcrZt });
+                    lvMain.Items.Add(new { id = picid, FileName = docpicname, Picname = picname, Picsize = ListPicName(dirinfo.Name)[1], CreationTime = dirinfo.CreationTime, Path = dirinfo.FullName, Length = (dirinfo.Length / 1024) + " KB", OcrSE = OcrSE, OcrDoubled = ocrdoubled, lastModificationTime = lastModifiedtime, DelFileOcr = DelFileOcr, Value = Valued, OcrZt = OcrZt });
                     //有文档转图片添加page列表，又drop进docx图片到列表
                 }
                 //排序
@@ -618,7 +618,7 @@ class Min
         if (lvMain == null || sender == null) return null;
         try
         {
-            var stackPanel = (sender as TextBlock); lvMain.SelectedItem = stackPanel.DataContext; if (lvMain.SelectedItem == null) return null;
+            var textBlock = (sender as TextBlock); lvMain.SelectedItem = textBlock.DataContext; if (lvMain.SelectedItem == null) return null;
             var getpicitem = lvMain.SelectedItem.ToString();
             var picpathname = Http2Web.GetValue(getpicitem, "Path = ", ",");
             var strFileName = Http2Web.GetValue(getpicitem, "FileName = ", ",");
@@ -719,55 +719,55 @@ class Min
         var strPicCount = Cache.GetCache("PicCount");
         int PictCount = Data.DataStingToint(strPicCount);
         var fmt = Cache.GetCache("format");
-        var EXy = Cache.GetCache("Extension");
-        bool isxlsx_hb = fmt.Contains("xls") && PictCount > Data.maxhbint && EXy.Contains("xls");
+        var extension = Cache.GetCache("Extension");
+        bool isxlsx_hb = fmt.Contains("xls") && PictCount > Data.maxhbint && extension.Contains("xls");
         try
         {
-            var fruitDictRading = Cache.GetCache("isnum");
-            var fruitDictRadingd = Cache.GetCache("isdate");
-            var Ridtline = Cache.GetCache("tabline");
-            var fruisOutline = Cache.GetCache("isOutline");
-            var fruxlshb = Cache.GetCache("isxlshb");
-            var fruredhb = Cache.GetCache("isredhb");
-            var fruitexthb = Cache.GetCache("istexthb");
-            var fruicardhb = Cache.GetCache("iscardhb");
-            var fruibillhb = Cache.GetCache("isbillhb");
-            if (fruitDictRading == "")
+            var strIsnum = Cache.GetCache("isnum");
+            var strIsdate = Cache.GetCache("isdate");
+            var strTabline = Cache.GetCache("tabline");
+            var strIsOutline = Cache.GetCache("isOutline");
+            var strIsxlshb = Cache.GetCache("isxlshb");
+            var strIsredhb = Cache.GetCache("isredhb");
+            var strIstexthb = Cache.GetCache("istexthb");
+            var strIscardhb = Cache.GetCache("iscardhb");
+            var strIsbillhb = Cache.GetCache("isbillhb");
+            if (strIsnum == "")
                 isnum = false;
             else
-                isnum = bool.Parse(fruitDictRading);
-            if (fruitDictRadingd == "")
+                isnum = bool.Parse(strIsnum);
+            if (strIsdate == "")
                 isdate = false;
             else
-                isdate = bool.Parse(fruitDictRadingd);
-            if (Ridtline == "")
+                isdate = bool.Parse(strIsdate);
+            if (strTabline == "")
                 tabline = false;
             else
-                tabline = bool.Parse(Ridtline);
-            if (fruisOutline == "")
+                tabline = bool.Parse(strTabline);
+            if (strIsOutline == "")
                 isOutline = false;
             else
-                isOutline = bool.Parse(fruisOutline);
-            if (fruxlshb == "")
+                isOutline = bool.Parse(strIsOutline);
+            if (strIsxlshb == "")
                 isxlshb = false;
             else
-                isxlshb = bool.Parse(fruxlshb);
-            if (fruredhb == "")
+                isxlshb = bool.Parse(strIsxlshb);
+            if (strIsredhb == "")
                 isredhb = false;
             else
-                isredhb = bool.Parse(fruredhb);
-            if (fruitexthb == "")
+                isredhb = bool.Parse(strIsredhb);
+            if (strIstexthb == "")
                 istexthb = false;
             else
-                istexthb = bool.Parse(fruitexthb);
-            if (fruicardhb == "")
+                istexthb = bool.Parse(strIstexthb);
+            if (strIscardhb == "")
                 iscardhb = false;
             else
-                iscardhb = bool.Parse(fruicardhb);
-            if (fruibillhb == "")
+                iscardhb = bool.Parse(strIscardhb);
+            if (strIsbillhb == "")
                 isbillhb = false;
             else
-                isbillhb = bool.Parse(fruibillhb);
+                isbillhb = bool.Parse(strIsbillhb);
             bool ishb = isxlshb || isredhb || istexthb || iscardhb;
             strKeybool.Add("isnum", isnum);
             strKeybool.Add("isdate", isdate);
@@ -1459,8 +1459,8 @@ class Min
     public static bool? ChoiceMsn(ProgressBar pb, TextBlock tb, string tply, string msnstr)
     {
         bool? DialogResult = null;
-        var SS = new Msn(tply, msnstr);
-        DialogResult = SS.ShowDialog();
+        var msnWindow = new Msn(tply, msnstr);
+        DialogResult = msnWindow.ShowDialog();
         if (DialogResult == null)
         {
             return DialogResult;
@@ -1887,8 +1887,8 @@ class Min
         if (!Min.IsVersionValid(dllFileName, targetVersion))
         {
             DownloadNewFile(Data.AutoUpdater, dllFileName, "true");
-            var dd1l = dllFileName + "版本过低，点击确定下载";
-            var bb = Min.ChoiceMsn(null, null, "Choice", dd1l); if (bb == false)
+            var msn = dllFileName + "版本过低，点击确定下载";
+            var bb = Min.ChoiceMsn(null, null, "Choice", msn); if (bb == false)
             {
                 MessageBox.Show("您取消了操作，可能导致程序启动失败。");
             }
@@ -1915,7 +1915,7 @@ class Min
                     return;
                 }
                 Process[] processes = Process.GetProcesses();
-                List<string> ips = new List<string>();
+                List<string> processNames = new List<string>();
                 foreach (Process process in processes)
                 {
                     string strip = System.Text.RegularExpressions.Regex.Replace(process.ToString(), "System.Diagnostics.Process ", "");
@@ -1926,10 +1926,10 @@ class Min
                             InfoMsn("请先关闭“眼精星票证识别”再打开本程序！");
                             Application.Current.Shutdown();
                         }
-                        ips.Add(strip);
+                        processNames.Add(strip);
                     }
                 }
-                if (ips.Count > 1)
+                if (processNames.Count > 1)
                 {
                     InfoMsn("请勿同时打开多个示例软件！");
                     Application.Current.Shutdown();
@@ -2002,15 +2002,15 @@ class Min
     /// <returns>操作系统版本</returns>
     public static void GetOSVersion()
     {
-        string osarch = "";
+        string osName = "";
         try
         {
             bool is64sys = Environment.Is64BitOperatingSystem;
             WindowsPrincipal user = new WindowsPrincipal(WindowsIdentity.GetCurrent());
             bool isAdmin = user.IsInRole(WindowsBuiltInRole.Administrator);
             RegistryKey soft = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion");
-            osarch = soft.GetValue("ProductName").ToString();
-            Cache.AddCache("browser", osarch);
+            osName = soft.GetValue("ProductName").ToString();
+            Cache.AddCache("browser", osName);
             Cache.AddCache("is64sys", is64sys.ToString());
             Cache.AddCache("isAdmin", isAdmin.ToString());
         }
@@ -2132,8 +2132,8 @@ class Min
             if (classrecord == "")
                 classrecord = "未知";
             calssnc = "str:" + str + " |calssname:" + classrecord + "|errlog:" + ex.ToString();
-            var ff = Cache.GetCache(classrecord);
-            if (ff != "ok")
+            var logged = Cache.GetCache(classrecord);
+            if (logged != "ok")
                 Cache.AddCache(classrecord, "ok");
             else
                 calssnc = "";
@@ -2169,8 +2169,8 @@ class Min
     /// <returns></returns>
     public static Boolean IsNumber(string strNumber)
     {
-        bool isLsDayx = strNumber.StartsWith("0");
-        if (strNumber == "" || isLsDayx)
+        bool startsWithZero = strNumber.StartsWith("0");
+        if (strNumber == "" || startsWithZero)
         {
             return false;
         }
@@ -2245,11 +2245,11 @@ class Min
         bool rtn = false;
         try
         {//检查是否为识别全部且单击了识别，如果状态为识别剩余、识别全部
-            Dictionary<string, bool> fruitDictss = GetCacheLbool();
-            var xlshb = fruitDictss["isxlshb"];
-            var redhb = fruitDictss["isredhb"];
-            var texthb = fruitDictss["istexthb"];
-            var cardhb = fruitDictss["iscardhb"];
+            Dictionary<string, bool> diccacheb = GetCacheLbool();
+            var xlshb = diccacheb["isxlshb"];
+            var redhb = diccacheb["isredhb"];
+            var texthb = diccacheb["istexthb"];
+            var cardhb = diccacheb["iscardhb"];
 
             if (xlshb || redhb || texthb || cardhb)
             {
@@ -2382,8 +2382,8 @@ class Min
     public static bool MsgMaxJpg(int countjpg, ProgressBar pb, TextBlock tb)
     {
         Pic.CreateFolder(Data.JmOcrFileLs());
-        var ImageList2 = Directory.GetFiles(Data.JmOcrFile(), "*.*", SearchOption.TopDirectoryOnly);
-        int countjpgls = ImageList2.Length;
+        var jpgFiles = Directory.GetFiles(Data.JmOcrFile(), "*.*", SearchOption.TopDirectoryOnly);
+        int countjpgls = jpgFiles.Length;
         if ((countjpg > 2 || countjpgls > 2) && Data.Rank() < 20)
         {
             Min.NotVipMsn(pb, tb, "免费用户不能超过2张!"); return false;
@@ -2472,9 +2472,9 @@ class Min
                 return false; // 文件不存在视为无效版本
             }
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(dllPath);
-            Version dllVersion = new Version(targetVersion);
-            Version targetVer = new Version(versionInfo.FileVersion);
-            return targetVer.CompareTo(dllVersion) >= 0;
+            Version targetVer = new Version(targetVersion);
+            Version dllVersion = new Version(versionInfo.FileVersion);
+            return dllVersion.CompareTo(targetVer) >= 0;
         }
         catch (Exception er)
         {
