@@ -32,8 +32,7 @@ namespace evridor.User
             try
             {
                 Pic.CreateFolder(Data.HbFile());
-                int flag0 = FileStatus.FileIsOpen(pathString);
-                if (flag0 == 1)
+                if (FileStatus.FileIsOpen(pathString) == 1)
                 {
                     Min.InfoMsn("请先关闭已打开的excel文件:" + pathString);
                     return;
@@ -175,10 +174,10 @@ namespace evridor.User
                             if (dt.Columns[i].ColumnName != null)
                             {
                                 double dou;
-                                string testString = dt.Columns[i].ColumnName.ToString();
+                                string testString = dt.Columns[i].ColumnName;
                                 if (!double.TryParse(testString, out dou))
                                 {
-                                    cel0.SetCellValue(dt.Columns[i].ColumnName.ToString());
+                                    cel0.SetCellValue(dt.Columns[i].ColumnName);
                                     sheet.SetColumnWidth(i, 256 * 15);
                                 }
                             }
@@ -377,7 +376,6 @@ namespace evridor.User
                 {
                     sheet = workbook.GetSheetAt(0);
                 }
-                List<int> mergedBlankCells = new List<int>();
                 int rowcount = sheet.PhysicalNumberOfRows == 0 ? 0 : sheet.LastRowNum + 1;
                 int MaxColumnList = GetMaxColumnCount(sheet, rowcount);
                 int headerRowIndex = GetHeaderRow(sheet, rowsint, isjiegou, colname);
@@ -480,7 +478,7 @@ namespace evridor.User
                     {
                         if (row != null && row.GetCell(j) != null)
                         {
-                            ICell cell = (ICell)row.GetCell(j);
+                            ICell cell = row.GetCell(j);
                             if (pathString.IndexOf(".xlsx") > 0)
                             {
                                 value = GetValueTypeForXLSX(cell as XSSFCell);
@@ -561,7 +559,6 @@ namespace evridor.User
         {
             if (!dt.Columns.Contains(colname))
             {
-                DataColumn cname = new DataColumn(colname);
                 dt.Columns.Add(colname);
             }
             else
@@ -703,7 +700,6 @@ namespace evridor.User
                     cell.SetCellValue(string.Empty);
                     return cell;
                 }
-                words = words.ToString();
                 if (isdate && Min.IsDate(words))
                 {
                     DateTime d = DateTime.Parse(words);
@@ -750,7 +746,7 @@ namespace evridor.User
             if (type == "wordmsn")
             {
                 IFont font = xlsfile.CreateFont();
-                font.Boldweight = (short)700;
+                font.Boldweight = (short)FontBoldWeight.Bold;
                 font.Color = HSSFColor.Red.Index;
                 font.FontHeightInPoints = 11;
                 cellStyle.SetFont(font);
@@ -932,8 +928,6 @@ namespace evridor.User
             int rowstart = 0;
             int rowend = 0;
             IRow row = null;
-            int[] width = { 1, 2, 3, 4 }; //相对宽度
-            int[][] jsonArray = new int[1][];
             List<int[]> cell_Range = new List<int[]>();
             string extension = Path.GetExtension(excelfile).ToLower();
             try
@@ -984,9 +978,6 @@ namespace evridor.User
                         int numm_kh = J0Str2int(row_v, "rowsc");
                         rowend = row_k + numm_kh;
                         int row_2 = J0Str2int(row_v, "maxcol");
-                        int row_w = J0Str2int(row_v, "width");
-                        int row_h = J0Str2int(row_v, "height");
-                        int maxncount = J0Str2int(row_v, "maxncount");
 
                         ICell cell = row.CreateCell(row_1);
                         string words = row_v["words"].ToString();
@@ -999,7 +990,6 @@ namespace evridor.User
                         int wheight = wh[0];
                         minrowk = wh[1];
                         short wheightsl = short.Parse(wheight.ToString());
-                        // 在循环内部添加坐标信息到List
                         cell = SetCellValueWord(cell, words, isnum, isdate);
                         if (sheet.GetRow(rowend) == null)
                         {
@@ -1127,8 +1117,7 @@ namespace evridor.User
             width = Math.Max(2560, Math.Min(width, 55600));
             height = newlineCount * 15 * 15;
             height = Math.Max(360, Math.Min(height, 30000));
-            int[] fr = { height, width };
-            return fr;
+            return new[] { height, width };
         }
 
         /// <summary>
@@ -1262,7 +1251,6 @@ namespace evridor.User
                 }
                 else
                 {
-                    base64orWord = base64orWord.ToString();
                     if (Min.IsNumber(base64orWord))
                     {
                         double num = Convert.ToDouble(base64orWord);
@@ -1403,7 +1391,6 @@ namespace evridor.User
             string rowwords = "";
             try
             {
-                int coltitid = -1;
                 int colTitIdN = 0;
                 //写标题
                 if (baseRow < 1)
@@ -1417,9 +1404,8 @@ namespace evridor.User
                 //写记录
                 foreach (KeyValuePair<string, JToken> row_v in cellarr)
                 {
-                    rowexporttitle = row_v.Key.ToString();
+                    rowexporttitle = row_v.Key;
                     rowwords = row_v.Value.ToString();
-                    coltitid += 1;
                     int colid1 = -1; //是否已经存在的列，不存在就追加列
                     if (rowexporttitle == "照片")
                     {
@@ -1465,8 +1451,7 @@ namespace evridor.User
             int angle = (int)jsonString["angle"];
             string cutjpgfile = Pic.CutImage(upjpg, x, y, w, h);
             string returnjpgfile = Pic.RotateImage(cutjpgfile, angle);
-            string returncode = Http2Web.PicBase64(returnjpgfile);
-            return returncode;
+            return Http2Web.PicBase64(returnjpgfile);
         }
 
         //单据数据写入EXCEL--e二次调整版
@@ -1583,7 +1568,7 @@ namespace evridor.User
                         JObject rowvalue_arr = (JObject)JsonConvert.DeserializeObject(rowvalue.ToString());
                         foreach (KeyValuePair<string, JToken> row_v in rowvalue_arr)
                         {
-                            getArrKey = row_v.Key.ToString();
+                            getArrKey = row_v.Key;
                             if (!titArr.ContainsValue(getArrKey))
                             {
                                 j += 1;
@@ -1601,7 +1586,7 @@ namespace evridor.User
                     }
                     foreach (KeyValuePair<string, JToken> row_v in rowJob)
                     {
-                        getArrKey = row_v.Key.ToString();
+                        getArrKey = row_v.Key;
                         if (!titArr.ContainsValue(getArrKey))
                         {
                             j += 1;
@@ -1888,7 +1873,7 @@ namespace evridor.User
                 Min.WriteLog("访问文件 " + filePath + " 时出错: " + ex.Message);
             }
         }
-        // 在类中添加转换方法
+        // .xls工作簿转为.xlsx工作簿
         private static XSSFWorkbook ConvertHSSFtoXSSF(HSSFWorkbook hssfWorkbook)
         {
             XSSFWorkbook xssfWorkbook = new XSSFWorkbook();
@@ -2111,7 +2096,7 @@ namespace evridor.User
                         continue;
                     }
                     // 检查是否已存在该合并区域（输出 Sheet 中）
-                    bool alreadyMerged = outputMergedRegions.Cast<CellRangeAddress>()
+                    bool alreadyMerged = outputMergedRegions
                         .Any(existing => existing.Equals(newMergedRegion));
                     // 仅在输出 Sheet 中不存在时添加
                     if (!alreadyMerged)
