@@ -377,10 +377,10 @@ namespace evridor.User
                     sheet = workbook.GetSheetAt(0);
                 }
                 int rowcount = sheet.PhysicalNumberOfRows == 0 ? 0 : sheet.LastRowNum + 1;
-                int MaxColumnList = GetMaxColumnCount(sheet, rowcount);
+                int maxColumnCount = GetMaxColumnCount(sheet, rowcount);
                 int headerRowIndex = GetHeaderRow(sheet, rowsint, isjiegou, colname);
-                dataTable = WriteColumnNamesToDataTable(sheet, dataTable, headerRowIndex, MaxColumnList);
-                dataTable = ReadExcelData(dataTable, sheet, pathString, isjiegou, headerRowIndex, rowcount, MaxColumnList);
+                dataTable = WriteColumnNamesToDataTable(sheet, dataTable, headerRowIndex, maxColumnCount);
+                dataTable = ReadExcelData(dataTable, sheet, pathString, isjiegou, headerRowIndex, rowcount, maxColumnCount);
             }
             catch (Exception ex)
             {
@@ -391,7 +391,7 @@ namespace evridor.User
         }
 
         //写入表头
-        public static System.Data.DataTable WriteColumnNamesToDataTable(ISheet sheet, System.Data.DataTable dt, int row_start, int MaxColumnList, Dictionary<string, string> dicdata = null)
+        public static System.Data.DataTable WriteColumnNamesToDataTable(ISheet sheet, System.Data.DataTable dt, int row_start, int maxColumnCount, Dictionary<string, string> dicdata = null)
         {
             try
             {
@@ -399,7 +399,7 @@ namespace evridor.User
                 // 添加列名
                 string lastValidName = null;
                 int replaceCount = 1; // 替换计数器
-                for (int j = 0; j < MaxColumnList; j++)
+                for (int j = 0; j < maxColumnCount; j++)
                 {
                     string name = string.Empty;
                     if (row_start == -1)
@@ -458,7 +458,7 @@ namespace evridor.User
         }
 
         //读取表内容
-        public static System.Data.DataTable ReadExcelData(System.Data.DataTable dt, ISheet sheet, string pathString, bool isjiegou, int row_start, int rowcount, int MaxColumnList, Dictionary<string, string> dicdata = null)
+        public static System.Data.DataTable ReadExcelData(System.Data.DataTable dt, ISheet sheet, string pathString, bool isjiegou, int row_start, int rowcount, int maxColumnCount, Dictionary<string, string> dicdata = null)
         {
             try
             {
@@ -474,7 +474,7 @@ namespace evridor.User
                 {
                     dataRow = dt.NewRow();
                     IRow row = sheet.GetRow(i);
-                    for (int j = 0; j < MaxColumnList; j++)
+                    for (int j = 0; j < maxColumnCount; j++)
                     {
                         if (row != null && row.GetCell(j) != null)
                         {
@@ -923,7 +923,7 @@ namespace evridor.User
             IWorkbook workbook = null;
             ISheet sheet = null;
             JObject jsonObject = null;
-            JArray goodsArray = null;
+            JArray rowarr = null;
             Stream xlsfile = null;
             int rowstart = 0;
             int rowend = 0;
@@ -964,22 +964,22 @@ namespace evridor.User
                     sheet = workbook.CreateSheet(Data.TabName());
                 }
                 jsonObject = (JObject)JsonConvert.DeserializeObject(alijson);
-                goodsArray = (JArray)jsonObject[jsonkey]["rowarr"];
-                int minrowk = 0;
-                for (int i = 0; i < goodsArray.Count; i++)
+                rowarr = (JArray)jsonObject[jsonkey]["rowarr"];
+                int colWidth = 0;
+                for (int i = 0; i < rowarr.Count; i++)
                 {
-                    string rowarok = goodsArray[i].ToString();
+                    string rowarok = rowarr[i].ToString();
                     int row_k = Min.Str2int(rowarok) - 1 + rowstart;
                     JArray rowArray = (JArray)jsonObject[jsonkey]["excelarr"][rowarok];
                     row = sheet.CreateRow(row_k);
                     foreach (JToken row_v in rowArray)
                     {
-                        int row_1 = J0Str2int(row_v, "mincol");
+                        int mincol = J0Str2int(row_v, "mincol");
                         int numm_kh = J0Str2int(row_v, "rowsc");
                         rowend = row_k + numm_kh;
-                        int row_2 = J0Str2int(row_v, "maxcol");
+                        int maxcol = J0Str2int(row_v, "maxcol");
 
-                        ICell cell = row.CreateCell(row_1);
+                        ICell cell = row.CreateCell(mincol);
                         string words = row_v["words"].ToString();
                         words = words.Replace(@"\n", ""); //清空这些特殊符号
                         string[] lines = words.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
@@ -988,7 +988,7 @@ namespace evridor.User
                         string type = row_v["type"].ToString();
                         int[] wh = CalculateLayout(newlineCount, longestLineLength);
                         int wheight = wh[0];
-                        minrowk = wh[1];
+                        colWidth = wh[1];
                         short wheightsl = short.Parse(wheight.ToString());
                         cell = SetCellValueWord(cell, words, isnum, isdate);
                         if (sheet.GetRow(rowend) == null)
@@ -996,17 +996,17 @@ namespace evridor.User
                             sheet.CreateRow(rowend);
                         }
                         SetHSSFWorkbookStyle(workbook, cell, type, isOutline);
-                        cell_Range.Add(new int[] { row_k, rowend, row_1, row_2, minrowk, numm_kh, wheightsl });
+                        cell_Range.Add(new int[] { row_k, rowend, mincol, maxcol, colWidth, numm_kh, wheightsl });
                     }
                 }
                 SetColumnSizes(sheet, cell_Range, isOutline, workbook, row);
             }
             catch (Exception ex)
             {
-                string errjsonfile = "写入出错，请将在“输出格式”下拉中选择“xlsx”";
-                Min.InfoMsn(errjsonfile);
+                string errmsn = "写入出错，请将在“输出格式”下拉中选择“xlsx”";
+                Min.InfoMsn(errmsn);
                 Min.ExMsnStr(ex.ToString());
-                Min.WriteLog(Min.GetErrLog(errjsonfile, ex));
+                Min.WriteLog(Min.GetErrLog(errmsn, ex));
             }
             return workbook;
         }
@@ -1063,7 +1063,7 @@ namespace evridor.User
                 int endr = item[1];
                 int startCol = item[2];
                 int endCol = item[3];
-                int minrowk = item[4];
+                int colWidth = item[4];
                 short wheightsl = short.Parse(item[6].ToString());
                 // 更新列宽映射
                 for (int col = startCol; col <= endCol; col++)
@@ -1072,16 +1072,16 @@ namespace evridor.User
                     {
                         columnWidthMap[col] = 0; // 初始化列宽
                     }
-                    columnWidthMap[col] = Math.Max(columnWidthMap[col], minrowk); // 更新为最大宽度
+                    columnWidthMap[col] = Math.Max(columnWidthMap[col], colWidth); // 更新为最大宽度
                 }
                 // 更新行高映射
-                for (int col = rowStart; col <= endr; col++)
+                for (int rowIndex = rowStart; rowIndex <= endr; rowIndex++)
                 {
-                    if (!rowHeightMap.ContainsKey(col))
+                    if (!rowHeightMap.ContainsKey(rowIndex))
                     {
-                        rowHeightMap[col] = 0; // 初始化高度
+                        rowHeightMap[rowIndex] = 0; // 初始化高度
                     }
-                    rowHeightMap[col] = Math.Max(rowHeightMap[col], wheightsl); // 更新为最大高度
+                    rowHeightMap[rowIndex] = Math.Max(rowHeightMap[rowIndex], wheightsl); // 更新为最大高度
                 }
                 CellRangeAddress cellRangeAddress = new CellRangeAddress(rowStart, endr, startCol, endCol);
                 if (isOutline)
@@ -1606,15 +1606,15 @@ namespace evridor.User
         //转字段列表
         public static HashSet<string> DictToHashSet(Dictionary<int, Dictionary<int, string>> getExcelTitle)
         {
-            HashSet<string> HashSet0 = new HashSet<string>();
+            HashSet<string> titles = new HashSet<string>();
             foreach (var dict in getExcelTitle.Values)
             {
                 foreach (var value in dict.Values)
                 {
-                    HashSet0.Add(value);
+                    titles.Add(value);
                 }
             }
-            return HashSet0;
+            return titles;
         }
 
         //获取excel记录行号和格式
@@ -1742,7 +1742,7 @@ namespace evridor.User
         }
 
         // 提取第一个sheet的数据到第一个sheet
-        public static void MergeExcelFilesStr(OpenFileDialog filePaths, string outputFilePath, ProgressBar pb, TextBlock tb)
+        public static void MergeExcelFilesStr(OpenFileDialog fileDialog, string outputFilePath, ProgressBar pb, TextBlock tb)
         {
             XSSFWorkbook outputWorkbook = new XSSFWorkbook();
             ISheet outputSheet = outputWorkbook.CreateSheet(Data.sheetname);
@@ -1751,7 +1751,7 @@ namespace evridor.User
             try
             {
                 // 获取所有Excel文件的路径
-                int length = filePaths.FileNames.Length;
+                int length = fileDialog.FileNames.Length;
 
                 for (int i = 0; i < length; i++)
                 {
@@ -1764,7 +1764,7 @@ namespace evridor.User
                         tb.Text = string.Format("正在合并,请稍候...{0}%", progressPercent);
                         pb.Value = progressValue;
                     });
-                    string filePath = filePaths.FileNames[i];
+                    string filePath = fileDialog.FileNames[i];
                     ProcessExcelFile(filePath, ref outputWorkbook, ref outputSheet, ref globalRowIndex);
                 }
 
@@ -2043,17 +2043,17 @@ namespace evridor.User
                 if (row == null) continue;
 
                 // 检查是否为有效数据行（至少有一个非空单元格）
-                bool hasData = true;
+                bool isBlankRow = true;
                 for (int j = row.FirstCellNum; j < row.LastCellNum; j++)
                 {
                     if (row.GetCell(j) != null && !string.IsNullOrWhiteSpace(row.GetCell(j).ToString()))
                     {
-                        hasData = false;
+                        isBlankRow = false;
                         break;
                     }
                 }
 
-                if (!hasData)
+                if (!isBlankRow)
                 {
                     if (firstDataRow == -1) firstDataRow = i;
                     lastDataRow = i;
