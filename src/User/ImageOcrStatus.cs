@@ -240,8 +240,7 @@ namespace evridor.User
                 string fileOCR = Path.Combine(Data.JmOcrFile(), jpgname + ".jpg");
 
                 //已经识别的json文件， 从文件列表中删除，删除对应的图片文件
-                bool b = GetOcrStatus(fileOCR);
-                if (b) //已识别过的
+                if (GetOcrStatus(fileOCR)) //已识别过的
                 {
                     Pic.DeleteFile(fileOCR); // 识别过的jpg删除
                     DeleteOcrStatus(fileOCR); // 将识别过得那条记录，完全删除
