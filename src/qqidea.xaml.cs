@@ -447,9 +447,9 @@ namespace evridor
             }
             catch (Exception ex)
             {
-                string sdbName = Min.GetDefaultWebBrowserFilePath();//获取默认浏览器路径
+                string appPath = Min.GetDefaultWebBrowserFilePath();//获取默认浏览器路径
 
-                Min.SetCloseExe(sdbName, true);
+                Min.SetCloseExe(appPath, true);
                 this.LoginNew(url, title);
             }
 

@@ -157,8 +157,8 @@ namespace evridor.User {
   /// <param name="e"></param>
   private void Qqlogin_Click(object sender, RoutedEventArgs e) {
    try {
-    var dd = SetOtrLoginUrl(true);
-    string url = dd["qq"];
+    var dicUrl = SetOtrLoginUrl(true);
+    string url = dicUrl["qq"];
     Application.Current.Dispatcher.BeginInvoke(new Action(() => {
      OtherLogin(url);
     }));
