@@ -181,14 +181,10 @@ namespace evridor.User
             {
                 return ocrsavedir;
             }
-            string jm189cndir;
+            string jm189cndir = "";
             if (File.Exists(SetJmconfigFileName()))
             {
                 jm189cndir = Readjson("OcrSavePath");
-            }
-            else
-            {
-                jm189cndir = Jm189cnFile();
             }
             if (jm189cndir == "")
             {
